@@ -72,10 +72,10 @@ public sealed class EngineService : IAsyncDisposable
         _cancellation = null;
     }
 
-    public Task<StatsSample> SampleNowAsync(CancellationToken cancellationToken = default) =>
+    public Task<StatsSample?> SampleNowAsync(CancellationToken cancellationToken = default) =>
         Engine.TakeSampleAsync(cancellationToken);
 
-    public Task<UploadResult> UploadNowAsync(CancellationToken cancellationToken = default) =>
+    public Task<UploadResult?> UploadNowAsync(CancellationToken cancellationToken = default) =>
         Engine.UploadPendingAsync(cancellationToken);
 
     private void OnSampleTaken(object? sender, SampleTakenEventArgs args)
