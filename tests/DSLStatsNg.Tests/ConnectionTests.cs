@@ -9,7 +9,9 @@ public class ConnectionTests
     public Task ChosenProfileAndSavedFormsSurviveARestart() => Rig.OnUi(async () =>
     {
         await using var rig = new Rig();
-        CopyDirectory(Path.Combine(AppContext.BaseDirectory, "routers"), Path.Combine(rig.Folder, "routers"));
+        Directory.CreateDirectory(Path.Combine(rig.Folder, "routers"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "routers", "huawei-hg612.json"),
+            Path.Combine(rig.Folder, "routers", "huawei-hg612.json"));
         var viewModel = rig.CreateViewModel();
         Assert.Equal("Auto-detect / other (Broadcom CLI)", viewModel.ProfileNames[0]);
 
@@ -102,13 +104,4 @@ public class ConnectionTests
     {
         Host = "127.0.0.1", Port = rig.Router.Port, Username = "admin", Password = "secret", CommandPrefix = prefix
     };
-
-    private static void CopyDirectory(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        foreach (var file in Directory.GetFiles(from))
-        {
-            File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        }
-    }
 }
