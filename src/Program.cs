@@ -51,13 +51,19 @@ public static class Program
     }
 
     [SupportedOSPlatform("windows")]
-    private sealed class WindowsService(string configPath) : ServiceBase
+    private sealed class WindowsService : ServiceBase
     {
+        private readonly string _configPath;
         private EngineService? _engine;
+
+        public WindowsService(string configPath)
+        {
+            _configPath = configPath;
+        }
 
         protected override void OnStart(string[] args)
         {
-            _engine = new EngineService(configPath);
+            _engine = new EngineService(_configPath);
             _engine.Start();
         }
 
