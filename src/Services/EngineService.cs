@@ -90,10 +90,13 @@ public sealed class EngineService : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // The loop stops first, so it is no longer adding samples when History is disposed;
-        // logging is closed last.
-        await StopAsync().ConfigureAwait(false);
-        History.Dispose();
-        _loggerFactory.Dispose();
+        // logging is closed last, even when StopAsync rethrows the loop's fault.
+        try { await StopAsync().ConfigureAwait(false); }
+        finally
+        {
+            History.Dispose();
+            _loggerFactory.Dispose();
+        }
     }
 
     private static ILoggerFactory CreateLoggerFactory(ConfigStore store)

@@ -142,8 +142,9 @@ public sealed partial class MainViewModel
     {
         StatusText = "Sampling...";
         var sample = await _engineService.SampleNowAsync();
-        // A null sample means the poll failed.
-        StatusText = sample is null ? "Sample failed" : "Idle";
+        // A null sample means the poll failed; a good one taken while the sampler runs goes back
+        // to "Running".
+        StatusText = sample is null ? "Sample failed" : IsRunning ? "Running" : "Idle";
     }
 
     private void OnSampleTaken(object? sender, SampleTakenEventArgs args)

@@ -39,13 +39,24 @@ public class SamplingTests
         viewModel.StartSamplingCommand.Execute(null);
         Assert.Contains("Sampling started (every 1 s).", viewModel.LogText);
         await Rig.Until(() => viewModel.LatestTimestamp != "No samples yet");
+        await viewModel.SampleNowCommand.ExecuteAsync(null);
+        Assert.Equal("Running", viewModel.StatusText);
         await viewModel.StopSamplingCommand.ExecuteAsync(null);
         Assert.Equal((false, "Stopped", false), (viewModel.IsRunning, viewModel.StatusText, viewModel.EngineService.IsRunning));
         Assert.EndsWith("Sampling stopped.", viewModel.LogText);
 
         viewModel.ClearLogCommand.Execute(null);
         Assert.Equal("", viewModel.LogText);
-        await viewModel.DisposeAsync();
+
+        // A loop that cannot write its pending file ends with that fault; disposing still closes
+        // the history.
+        File.Delete(rig.PendingPath);
+        Directory.CreateDirectory(rig.PendingPath);
+        viewModel.StartSamplingCommand.Execute(null);
+        await Rig.Until(() => !viewModel.EngineService.IsRunning);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => viewModel.DisposeAsync().AsTask());
+        Assert.Throws<InvalidOperationException>(() =>
+            viewModel.EngineService.History.QuerySeries("snrm_down", DateTime.Now.AddHours(-1), DateTime.Now, 10));
     });
 
     [Fact]
