@@ -14,7 +14,6 @@ using DSLStatsNg.Core.Routers;
 using DSLStatsNg.Core.Stats;
 using DSLStatsNg.Core.Upload;
 using DSLStatsNg.Desktop.Services;
-using Microsoft.Extensions.Logging;
 
 namespace DSLStatsNg.Desktop.ViewModels;
 
@@ -168,10 +167,9 @@ public sealed partial class MainViewModel
             Uptime = sample.Get(FieldNames.XdslSysUpTime);
 
             var modulation = sample.Get(FieldNames.XtseCurrLinkMode);
-            var line = sample.Get(FieldNames.XtseLpstate);
             // Trim drops the joining space when either the modulation or the profile is empty.
             ModeAndProfile = $"{modulation} {sample.Get(FieldNames.CurrentProfile)}".Trim();
-            LineStatus = line;
+            LineStatus = sample.Get(FieldNames.XtseLpstate);
             // The DSLAM vendor is preferred, then the firmware, then "-".
             DslamVendor = args.Data.DslamVendor ?? args.Data.Firmware ?? "-";
             LatestTimestamp = sample.Timestamp.ToString("g");
@@ -222,9 +220,9 @@ public sealed partial class MainViewModel
         ConnectionTestResult = $"Connecting to {config.Router.Host}:{config.Router.Port} ...";
         // This is a separate poller created for each test with no logger. The result reaches the
         // form only, not history.
-        var poller = new RouterPoller((ILogger<RouterPoller>?)null);
+        var poller = new RouterPoller(null);
         var result = await poller.PollAsync(config.Router, profile, special,
-            System.Threading.CancellationToken.None, false);
+            CancellationToken.None, false);
 
         ConnectionTestResult = result.Success && result.Data is not null
             ? $"Connected: {result.Data.Status ?? "unknown"} {result.Data.ConnectionMode ?? ""}\n" +
@@ -323,7 +321,7 @@ public sealed partial class MainViewModel
         }
 
         UploadStatus = "Contacting the site...";
-        if (!await _engineService.Uploader.PingAsync(config.Upload, System.Threading.CancellationToken.None))
+        if (!await _engineService.Uploader.PingAsync(config.Upload, CancellationToken.None))
         {
             UploadStatus = "Could not reach the site's API.";
             return;
