@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using DSLStatsNg.Core.History;
 using DSLStatsNg.Desktop.ViewModels;
 
 namespace DSLStatsNg.Desktop.Views;
@@ -31,14 +32,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnGraphUpdated(object? sender, IReadOnlyList<DSLStatsNg.Core.History.HistoryPoint> points)
+    private void OnGraphUpdated(object? sender, IReadOnlyList<HistoryPoint> points)
     {
         // ScottPlot controls must be touched only on the UI thread, so drawing is posted there
         // whatever thread raised the event.
         Dispatcher.UIThread.Post(() => DrawGraph(points));
     }
 
-    private void DrawGraph(IReadOnlyList<DSLStatsNg.Core.History.HistoryPoint> points)
+    private void DrawGraph(IReadOnlyList<HistoryPoint> points)
     {
         var plot = Plot.Plot;
         plot.Clear();
